@@ -39,14 +39,15 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
         }
 
         /// <summary>
-        /// Only stores the client, token source and agent; OnMessageReceived relies on them, so
-        /// this must run before any message arrives.
+        /// Stores the client, token source and agent that OnMessageReceived relies on, then sets
+        /// OnMessageReceived as the client's receive handler.
         /// </summary>
         public async Task StartReceivingMessagesFromIotHubAsync(Microsoft.Azure.Devices.Client.DeviceClient deviceClient, System.Threading.CancellationTokenSource tokenSource, IAgent agent)
         {
             _deviceClient = deviceClient;
             _tokenSource = tokenSource;
             _agent = agent;
+            await _deviceClient.SetReceiveMessageHandlerAsync(OnMessageReceived, null, _tokenSource.Token);
         }
 
         public async Task ProcessMessageAsync(string message)
