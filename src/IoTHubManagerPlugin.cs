@@ -74,8 +74,8 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
         private IoTHubManagerPluginState _pluginState = IoTHubManagerPluginState.Stopped;
 
         private readonly IJSONSchemaValidator _policySchemaValidator;
-        private readonly IWorkUnitProcessor IoTHubRegistrationProcessor;
-        private readonly IWorkUnitProcessor IoTHubCommunicationProcessor;
+        private IWorkUnitProcessor IoTHubRegistrationProcessor;
+        private IWorkUnitProcessor IoTHubCommunicationProcessor;
         private IIoTHubCommunication _ioTHubCommunication;
         private ISQLiteDbMgrFactory _dbMgrFactory;
         private ISQLiteDbMgr _iotHubCacheDbMgr;
@@ -729,17 +729,20 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
                             _log.Info($"{nameof(ApplyNewPolicy)} - Stopping IoT Hub Communication because plugin was disabled by policy.");
                             _iotHubCommunicationEstablished = false;
 
-                            // The processors are disposed here and never recreated, because they
-                            // are readonly. After a disable, a later enable queues work onto
-                            // disposed processors.
+                            // The processors are disposed to drop queued work and made anew, so
+                            // a later enabling policy has processors to queue onto.
                             IoTHubRegistrationProcessor.Dispose();
                             IoTHubCommunicationProcessor.Dispose();
+                            IoTHubRegistrationProcessor = new WorkUnitProcessor(_log, "IoT Hub Device Registration", 1u);
+                            IoTHubCommunicationProcessor = new WorkUnitProcessor(_log, "IoT Hub Communication", 1u);
 
-                            // The fields are not cleared after disposal, so OnPluginStopping and
-                            // the next communication result dispose these same objects again.
+                            // The fields are cleared after disposal, so OnPluginStopping and the
+                            // next communication result do not dispose these objects again.
                             _deviceClient?.CloseAsync().GetAwaiter().GetResult();
                             _deviceClient?.Dispose();  // IoT Hub client
                             _deviceAuth?.Dispose();
+                            _deviceClient = null;
+                            _deviceAuth = null;
 
                         } else
                         {
@@ -860,9 +863,7 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
                     _log.Info(Resources.LogPluginStateStopped);
                     break;
                 default:
-                    // The string has no $ prefix, so the placeholder is logged literally rather
-                    // than filled in.
-                    _log.Info("Plugin state {state} is an unrecognized state and has not been defined.");
+                    _log.Info($"Plugin state {state} is an unrecognized state and has not been defined.");
                     break;
             }
 

@@ -75,6 +75,25 @@ namespace IoTHubManager.Tests
             plugin.Stop();
         }
 
+        [Fact]
+        public void DisableTearsTheConnectionDownAndEnableConnectsAgain()
+        {
+            using var host = new TestHost();
+            var plugin = host.StartPlugin();
+            Assert.True(host.Register(plugin));
+            TestHost.WaitFor(() => host.Hub.IsConnected(TestHost.DeviceId));
+
+            TestHost.Apply(plugin, "{\"enabled\": false}");
+            Assert.False(host.Hub.IsConnected(TestHost.DeviceId));
+            Assert.True(host.Logged("Plugin state: Disabled"));
+
+            TestHost.Apply(plugin, "{\"enabled\": true}");
+            TestHost.WaitFor(() => host.Hub.IsConnected(TestHost.DeviceId));
+            TestHost.Apply(plugin, "{\"enabled\": false}");
+            plugin.Stop();
+            Assert.True(host.Logged("Stopped."));
+        }
+
         private static void Send(TestHost host, string json)
         {
             host.Hub.SendToDevice(TestHost.DeviceId, Encoding.ASCII.GetBytes(json));
