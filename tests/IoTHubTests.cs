@@ -34,9 +34,7 @@ namespace IoTHubManager.Tests
         public void CachedRegistrationConnectsWithoutRegisteringAgain()
         {
             using var host = new TestHost();
-            var first = host.StartPlugin();
-            Assert.True(host.Register(first));
-            TestHost.WaitFor(() => host.Hub.IsConnected(TestHost.DeviceId));
+            var first = host.StartConnectedPlugin();
             first.Stop();
 
             var second = host.StartPlugin();
@@ -51,9 +49,7 @@ namespace IoTHubManager.Tests
         public void CloudMessagesReachTheSiblingPluginsAndAreCompleted()
         {
             using var host = new TestHost();
-            var plugin = host.StartPlugin();
-            Assert.True(host.Register(plugin));
-            TestHost.WaitFor(() => host.Hub.IsConnected(TestHost.DeviceId));
+            var plugin = host.StartConnectedPlugin();
 
             Send(host, "{\"Type\": \"Remediation\"}");
             TestHost.WaitFor(() => host.ExecutionManager.Calls == 1);
@@ -79,9 +75,7 @@ namespace IoTHubManager.Tests
         public void DisableTearsTheConnectionDownAndEnableConnectsAgain()
         {
             using var host = new TestHost();
-            var plugin = host.StartPlugin();
-            Assert.True(host.Register(plugin));
-            TestHost.WaitFor(() => host.Hub.IsConnected(TestHost.DeviceId));
+            var plugin = host.StartConnectedPlugin();
 
             TestHost.Apply(plugin, "{\"enabled\": false}");
             Assert.False(host.Hub.IsConnected(TestHost.DeviceId));

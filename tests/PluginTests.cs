@@ -139,9 +139,7 @@ namespace IoTHubManager.Tests
         public void StopClosesTheHubConnection()
         {
             using var host = new TestHost();
-            var plugin = host.StartPlugin();
-            Assert.True(host.Register(plugin));
-            TestHost.WaitFor(() => host.Hub.IsConnected(TestHost.DeviceId));
+            var plugin = host.StartConnectedPlugin();
 
             plugin.Stop();
             Assert.False(host.Hub.IsConnected(TestHost.DeviceId));

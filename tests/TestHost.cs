@@ -100,6 +100,14 @@ namespace IoTHubManager.Tests
             return workUnit.PerformProcessing();
         }
 
+        public IoTHubManagerPlugin StartConnectedPlugin()
+        {
+            var plugin = StartPlugin();
+            Assert.True(Register(plugin));
+            WaitFor(() => Hub.IsConnected(DeviceId));
+            return plugin;
+        }
+
         public SQLiteConnection OpenCache() => new SQLiteConnection(CachePath);
 
         public (int Keys, int Flags) CachedRows()
