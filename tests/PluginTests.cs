@@ -130,7 +130,7 @@ namespace IoTHubManager.Tests
             Assert.Equal((0, 1), host.CachedRows());
 
             File.WriteAllText(host.CachePath, "not a database");
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(host.CachePath), "iothub_cache.backup.sqlite"), "not a database");
+            File.Delete(Path.Combine(Path.GetDirectoryName(host.CachePath), "iothub_cache.backup.sqlite"));
             host.StartPlugin().Stop();
             Assert.Equal((0, 0), host.CachedRows());
         }
