@@ -45,12 +45,12 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
         /// </summary>
         public async Task<DeviceRegistrationResult> RegisterDeviceWithIotHubAsync(byte[] pkcs12Bytes, string globalDeviceEndpoint, string idScope, CancellationToken cancellationToken)
         {
-            // The PKCS#12 bytes must carry the private key, since the certificate authenticates
-            // the device to the provisioning service.
-            X509Certificate2 cert = new X509Certificate2(pkcs12Bytes);
-            using (Microsoft.Azure.Devices.Shared.SecurityProviderX509Certificate security = new Microsoft.Azure.Devices.Shared.SecurityProviderX509Certificate(cert))
+            try
             {
-                try
+                // The PKCS#12 bytes must carry the private key, since the certificate authenticates
+                // the device to the provisioning service.
+                X509Certificate2 cert = new X509Certificate2(pkcs12Bytes);
+                using (Microsoft.Azure.Devices.Shared.SecurityProviderX509Certificate security = new Microsoft.Azure.Devices.Shared.SecurityProviderX509Certificate(cert))
                 {
                     // WebSocketOnly keeps MQTT on the web-socket path, which is the one the proxy
                     // setting applies to.
@@ -68,12 +68,12 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
                         return await client.RegisterAsync(cancellationToken);
                     }
                 }
-                catch (Exception e)
-                {
-                    Log.Error($"[{nameof(DeviceRegisterIotSdk)}] {nameof(RegisterDeviceWithIotHubAsync)} - {e.Message}");
-                    Log.Trace(e.ToString());
-                    return null;
-                }
+            }
+            catch (Exception e)
+            {
+                Log.Error($"[{nameof(DeviceRegisterIotSdk)}] {nameof(RegisterDeviceWithIotHubAsync)} - {e.Message}");
+                Log.Trace(e.ToString());
+                return null;
             }
         }
     }

@@ -105,6 +105,7 @@ namespace IoTHubManager.Tests
 
             Assert.Equal(host.Hub.HostName, result.AssignedHub);
             Assert.Equal(new Uri("http://proxy.test:3128/"), ((WebProxy)host.Provisioning.LastProxy).Address);
+            Assert.Null(await deviceRegister.RegisterDeviceWithIotHubAsync(new byte[] { 1, 2, 3 }, host.Endpoint, TestHost.ScopeId, CancellationToken.None));
         }
 
         [Fact]
