@@ -27,9 +27,8 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
 
         public async Task OnMessageReceived(Microsoft.Azure.Devices.Client.Message receivedMessage, object userContext)
         {
-            // The payload is decoded as ASCII, so any non-ASCII bytes in the message will not
-            // survive decoding.
-            string messageData = System.Text.Encoding.ASCII.GetString(receivedMessage.GetBytes());
+            // The payload is decoded as UTF-8, so non-ASCII text in the message survives decoding.
+            string messageData = System.Text.Encoding.UTF8.GetString(receivedMessage.GetBytes());
             Log.Trace("Received message from IoT Hub: " + messageData);
             // The message is completed before it is processed, so the hub will not redeliver it
             // even if processing later fails.
