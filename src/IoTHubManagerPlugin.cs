@@ -774,7 +774,7 @@ namespace Torritix.Remediation.Agent.Plugin.IoTHubManager
         /// <returns>Schema validation status</returns>
         public bool ValidatePolicySchema(object newPolicy)
         {
-            bool isSchemaValidated = false; ;
+            bool isSchemaValidated = false;
             try
             {
                 // Input that is not a PluginPolicy leaves the result false and ends in the "Schema
